@@ -515,6 +515,130 @@ namespace Torrimex.Navsuite.PPI
 		}
 
 
+		#region ISpokeProcessor members
+
+		public unsafe void ProcessSpokes(ISpoke[] spokes)
+		{
+			lock (_SyncRoot)
+			{
+				Point windowVesselPosition = WindowVesselPosition;
+				Point imgTopLeft = TopLeft;
+				_Settings.BitmapVesselPosition = new Point(
+					windowVesselPosition.X - imgTopLeft.X,
+					windowVesselPosition.Y - imgTopLeft.Y);
+
+				byte* buffer = stackalloc byte[_PeakBufferController.Length];
+				_PeakBufferController.Restore(buffer);
+				fixed (int* image = _ImageBuffer)
+				{
+					foreach (ISpoke spoke in spokes)
+					{
+						if (spoke.Heading >= 0)
+						{
+							_IsHeadingFromSpoke = true;
+							_Heading4096 = spoke.Heading;
+						}
+						else
+						{
+							_IsHeadingFromSpoke = false;
+						}
+
+						int azimuth = spoke.Azimuth + _ZeroAzimuth4096
+							+ (_IsInHeadUpMode ? 0 : _Heading4096)
+							- Convert.ToInt32(_CanvasAzimuth * 4096 / 360);
+						azimuth &= 0x0FFF;
+
+						if (_PrevAzimuth != -1)
+						{
+							// The gap is measured forward; over half a turn the spoke went back.
+							int gap = (azimuth - _PrevAzimuth) & 0x0FFF;
+							if (gap > 2048)
+							{
+								if (_ReverseGapPolicy == ReverseGapPolicy.SkipAlways ||
+									(_ReverseGapPolicy == ReverseGapPolicy.SkipForTrails && _Settings.TrailsEnabled))
+								{
+									continue;
+								}
+							}
+							else if (gap > 2)
+							{
+								// The table has 2048 spokes a turn, so the gap is filled every
+								// second azimuth.
+								ISpoke fill = spoke;
+								if (gap > _MaxGapSize)
+								{
+									switch (_BigGapPolicy)
+									{
+										case BigGapPolicy.Transparent:
+											fill = null;
+											break;
+										case BigGapPolicy.Clear:
+											fill = new FillSpoke(spoke, 0);
+											break;
+										case BigGapPolicy.Intensity1:
+											fill = new FillSpoke(spoke, 1);
+											break;
+									}
+								}
+								int start = _PrevAzimuth;
+								for (int step = 2; fill != null && step < gap; step += 2)
+								{
+									DrawSpoke(fill, (start + step) & 0x0FFF, image, buffer);
+								}
+							}
+						}
+						DrawSpoke(spoke, azimuth, image, buffer);
+					}
+				}
+				_PeakBufferController.Save(buffer);
+				_RedrawPolicy.Notify(spokes.Length, _LastNumber);
+			}
+		}
+
+		private unsafe void DrawSpoke(ISpoke spoke, int azimuth, int* image, byte* buffer)
+		{
+			// A smaller azimuth less than half a turn ahead means the sweep passed 0.
+			if (azimuth < _PrevAzimuth && ((azimuth - _PrevAzimuth) & 0x0FFF) <= 2048)
+			{
+				_Settings.DecayCounter++;
+				if (d != null)
+				{
+					d();
+				}
+			}
+			_Settings.Azimuth = azimuth;
+			_ScanConverter.Draw(spoke, image, buffer);
+			_PrevAzimuth = azimuth;
+			_LastNumber = azimuth;
+		}
+
+		/// <summary>
+		/// Fills a big gap with one intensity over the range of the spoke after it.
+		/// </summary>
+		private class FillSpoke : ISpoke
+		{
+			private ISpoke _Spoke;
+			private int _Intensity;
+
+			public FillSpoke(ISpoke spoke, int intensity)
+			{
+				_Spoke = spoke;
+				_Intensity = intensity;
+			}
+
+			public int Azimuth { get { return _Spoke.Azimuth; } }
+			public int Heading { get { return _Spoke.Heading; } }
+			public int Range { get { return _Spoke.Range; } }
+			public int NumSamples { get { return _Spoke.NumSamples; } }
+
+			public int Sample(int index)
+			{
+				return _Intensity;
+			}
+		}
+
+		#endregion // ISpokeProcessor members
+
 		public void ClearBuffers()
 		{
 			lock (_SyncRoot)

@@ -1,0 +1,22 @@
+using System.Drawing;
+using Torrimex.Navsuite.UICanvas;
+using Torrimex.Toolkit.SettingsPanel;
+using Xunit;
+
+namespace Torrimex.Navsuite.PPI.Tests
+{
+    public class SettingsTests
+    {
+        [Fact]
+        public void ControllerRegistersItsSettingsAndDisposeUnregistersIt()
+        {
+            PPIController ppi = new PPIController(new Canvas(new Size(200, 100)), false);
+            Assert.Contains(ppi, SettingsManager.Instance.Registered);
+            Assert.Contains(ppi.PeakBufferController, SettingsManager.Instance.Registered);
+
+            ppi.Dispose();
+            Assert.DoesNotContain(ppi, SettingsManager.Instance.Registered);
+            Assert.True(ppi.Disposed);
+        }
+    }
+}
