@@ -764,7 +764,9 @@ namespace Torrimex.Navsuite.PPI
 			g.InterpolationMode = _InterpolationMode;
 			g.Transform = m;
 			// SourceCopy copies source alpha as it is, so transparent pixels replace the hatch
-			// instead of blending with it.
+			// instead of blending with it; the clip keeps libgdiplus, which clears all it may
+			// paint under SourceCopy, to the moved image.
+			g.SetClip(new Rectangle(0, 0, ImageSize, ImageSize));
 			g.CompositingMode = CompositingMode.SourceCopy;
 			g.DrawImageUnscaled(oldBmp, 0, 0);
 			g.CompositingMode = CompositingMode.SourceOver;
