@@ -10,7 +10,9 @@ namespace Torrimex.Navsuite.PPI.Tests
         [Fact]
         public void ControllerRegistersItsSettingsAndDisposeUnregistersIt()
         {
-            PPIController ppi = new PPIController(new Canvas(new Size(200, 100)), false);
+            Canvas canvas = new Canvas(new Size(200, 100));
+            PPIController ppi = new PPIController(canvas, false);
+            Assert.Equal("PPI(" + canvas.ID.ToString().Substring(0, 4) + ")", ppi.ToString());
             Assert.Contains(ppi, SettingsManager.Instance.Registered);
             Assert.Contains(ppi.PeakBufferController, SettingsManager.Instance.Registered);
 
