@@ -122,6 +122,15 @@ namespace Torrimex.Navsuite.PPI.Tests
         }
 
         [Fact]
+        public void ZoomScalesTheRangeOfASpoke()
+        {
+            PPIController ppi = Controller();
+            ppi.Zoom = 2;
+            Draw(ppi, Echo(0, 25, 9));
+            Assert.Equal(Painted, Image(ppi)[North(50)]);
+        }
+
+        [Fact]
         public void TargetStretchLengthensAReturn()
         {
             PPIController ppi = Controller();
