@@ -104,8 +104,7 @@ namespace Torrimex.Navsuite.PPI.Tests
             Draw(ppi, Echo(0, 50, 9));
             Assert.Equal(Painted, Image(ppi)[East(50)]);
 
-            Canvas canvas;
-            ppi = Controller(out canvas);
+            ppi = Controller();
             Draw(ppi, Echo(0, 50, 9, 1024));
             Assert.True(ppi.HeadingFromSpoke);
             Assert.Equal(90, ppi.Heading.InDeg);
