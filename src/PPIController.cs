@@ -527,6 +527,7 @@ namespace Torrimex.Navsuite.PPI
 					windowVesselPosition.X - imgTopLeft.X,
 					windowVesselPosition.Y - imgTopLeft.Y);
 
+				int canvasAzimuth4096 = Convert.ToInt32(_CanvasAzimuth * 4096 / 360);
 				byte* buffer = stackalloc byte[_PeakBufferController.Length];
 				_PeakBufferController.Restore(buffer);
 				fixed (int* image = _ImageBuffer)
@@ -545,7 +546,7 @@ namespace Torrimex.Navsuite.PPI
 
 						int azimuth = spoke.Azimuth + _ZeroAzimuth4096
 							+ (_IsInHeadUpMode ? 0 : _Heading4096)
-							- Convert.ToInt32(_CanvasAzimuth * 4096 / 360);
+							- canvasAzimuth4096;
 						azimuth &= 0x0FFF;
 
 						if (_PrevAzimuth != -1)
