@@ -567,6 +567,7 @@ namespace Torrimex.Navsuite.PPI
             Data = new byte[strm.Length];
 			// The whole resource is read into memory once and kept for the life of the process.
 			strm.Read(Data, 0, Data.Length);
+			strm.Close();
 		}
 
 	}

@@ -233,8 +233,7 @@ namespace Torrimex.Navsuite.PPI
 		public RedrawPolicy RedrawPolicy
 		{
 			get { return _RedrawPolicy.Type; }
-			// The old policy is disabled before it is replaced, so it stops acting; None keeps the
-			// current object, which then stays disabled.
+			// The old policy is disabled before it is replaced, so it stops acting.
 			set 
 			{
 				_RedrawPolicy.Enabled = false;
@@ -253,6 +252,7 @@ namespace Torrimex.Navsuite.PPI
 						_RedrawPolicy.Parameter = 32;
 						break;
 					default:
+						_RedrawPolicy = new RedrawNone();
 						break;
 				}
 				_RedrawPolicy.Canvas = _Canvas;
@@ -339,9 +339,11 @@ namespace Torrimex.Navsuite.PPI
 							_WindowPixels.Height);
 						// ToBitmap wraps the buffer in place, so the crop is cloned out before the
 						// wrapper is disposed.
-						Bitmap fullBmp = ToBitmap(ImageSize, _ImageBuffer);
+						GCHandle handle;
+						Bitmap fullBmp = ToBitmap(ImageSize, _ImageBuffer, out handle);
 						Bitmap croppedBmp = fullBmp.Clone(croppingRect, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 						fullBmp.Dispose();
+						handle.Free();
 						return croppedBmp;
 					}
 					else
@@ -452,7 +454,8 @@ namespace Torrimex.Navsuite.PPI
 				{
 					Bitmap bmp0 = new Bitmap(size1, size1);
 					Graphics g = Graphics.FromImage(bmp0);
-					Bitmap bmp1 = ToBitmap(size0, _ImageBuffer);
+					GCHandle handle;
+					Bitmap bmp1 = ToBitmap(size0, _ImageBuffer, out handle);
 					// A positive margin crops the centre of a shrinking image; a negative margin
 					// centres the old image inside a larger one, for example 800 to 1000 places it
 					// at (100,100).
@@ -468,9 +471,13 @@ namespace Torrimex.Navsuite.PPI
 						Rectangle destRect = new Rectangle(margin, margin, size0, size0);
 						g.DrawImage(bmp1, destRect, 0, 0, size0, size0, GraphicsUnit.Pixel);
 					}
+					g.Dispose();
+					bmp1.Dispose();
+					handle.Free();
 					_ImageBuffer = null;
 					GC.Collect();
 					_ImageBuffer = ToScanlines(bmp0);
+					bmp0.Dispose();
 
 				}
 				// Zero or negative sizes fall back to InitialBitmapSize; the cast to short limits
@@ -669,6 +676,7 @@ namespace Torrimex.Navsuite.PPI
 				Matrix m = new Matrix();
 				m.Translate(dx, dy, MatrixOrder.Append);
 				TransformImageBuffer(m);
+				m.Dispose();
 			}
 		}
 
@@ -688,6 +696,7 @@ namespace Torrimex.Navsuite.PPI
 				// azimuth.
 				m.RotateAt((float)-angleDegrees, new PointF(x, y), MatrixOrder.Append);
 				TransformImageBuffer(m);
+				m.Dispose();
 			}
 		}
 
@@ -706,6 +715,7 @@ namespace Torrimex.Navsuite.PPI
 				Matrix m = new Matrix();
 				m.RotateAt((float)-angleDegrees, new PointF(rotationCenterX, rotationCenterY), MatrixOrder.Append);
 				TransformImageBuffer(m);
+				m.Dispose();
 			}
 		}
 
@@ -732,6 +742,7 @@ namespace Torrimex.Navsuite.PPI
 				// canvas centre.
 				m.Translate(canvasCenter.X - apptl.X, canvasCenter.Y - apptl.Y, MatrixOrder.Append);
 				TransformImageBuffer(m);
+				m.Dispose();
 	
 				// Zooming in can expose areas no sweep covers, so everything is cleared instead of
 				// showing stale data.
@@ -751,7 +762,8 @@ namespace Torrimex.Navsuite.PPI
 			byte alpha = _Settings.Alpha;
 			_AlphaHandler.Before(_ImageBuffer, _Settings.MaxTransparent);
 
-			Bitmap oldBmp = ToBitmap(ImageSize, _ImageBuffer);
+			GCHandle handle;
+			Bitmap oldBmp = ToBitmap(ImageSize, _ImageBuffer, out handle);
 			Bitmap newBmp = new Bitmap(ImageSize, ImageSize, PixelFormat.Format32bppArgb);
 			Graphics g = Graphics.FromImage(newBmp);
 
@@ -771,9 +783,13 @@ namespace Torrimex.Navsuite.PPI
 			g.CompositingMode = CompositingMode.SourceCopy;
 			g.DrawImageUnscaled(oldBmp, 0, 0);
 			g.CompositingMode = CompositingMode.SourceOver;
+			g.Dispose();
+			oldBmp.Dispose();
+			handle.Free();
 			_ImageBuffer = null;
 			GC.Collect();
 			_ImageBuffer = ToScanlines(newBmp);
+			newBmp.Dispose();
 
 			_AlphaHandler.After(_ImageBuffer, alpha, _Settings.Colrs, _Settings.MaxTransparent);
 			_Settings.Alpha = alpha;
@@ -1016,11 +1032,11 @@ namespace Torrimex.Navsuite.PPI
 			return new int[size * size];
 		}
 
-		private static Bitmap ToBitmap(int size, Object buffer)
+		private static Bitmap ToBitmap(int size, Object buffer, out GCHandle handle)
 		{
-			// The pin is released as soon as the bitmap is made, while the bitmap still points
-			// into the array's memory.
-			GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+			// The bitmap points into the array's memory, so the caller frees the pin once the
+			// bitmap is disposed.
+			handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 			try
 			{
 				IntPtr pointer = handle.AddrOfPinnedObject();
@@ -1029,9 +1045,10 @@ namespace Torrimex.Navsuite.PPI
 					PixelFormat.Format32bppArgb, pointer);
 				return bmp;
 			}
-			finally
+			catch
 			{
 				handle.Free();
+				throw;
 			}
 		}
 
@@ -1060,6 +1077,7 @@ namespace Torrimex.Navsuite.PPI
 					_RedrawPolicy = new RedrawNone();
 					
 					_ImageBuffer = null;
+					SettingsManager.Instance.Unregister(_PeakBufferController);
 					_PeakBufferController = null;
 
 					SettingsManager.Instance.Unregister(this);

@@ -177,7 +177,7 @@ namespace Torrimex.Navsuite.PPI
             // merge.
             if ( _R != r )
             {
-                buffer[_Offset + _R] = pixel;
+                buffer[_Offset + _R] = buffer[_R];
                 buffer[_R] = 0;
                 _R = r;
             }

@@ -18,6 +18,16 @@ namespace Torrimex.Navsuite.PPI.Tests
             int[] image = Image(ppi);
             Assert.Equal(Painted, image[North(50)]);
             Assert.Equal(1, image.Count(p => (p >> 28) != 0));
+
+            // Without an eraser ring, the next spoke shows the return it lacks from the peak
+            // buffer's saved half, once.
+            ppi.EraserWidth = 0;
+            Draw(ppi, Echo(0, 0, 0));
+            image = Image(ppi);
+            Assert.Equal(Painted, image[North(50)]);
+            Assert.Equal(1, image.Count(p => (p >> 28) != 0));
+            Draw(ppi, Echo(0, 0, 0));
+            Assert.DoesNotContain(Image(ppi), p => (p >> 28) != 0);
         }
 
         [Fact]

@@ -32,6 +32,8 @@ namespace Torrimex.Navsuite.PPI.RedrawPolicies
             // that owns the canvas.
             _Timer = new System.Windows.Forms.Timer();
             _Timer.Tick+=new EventHandler(_Timer_Tick);
+            // A timer made again after Dispose must be released by the next Dispose.
+            _Disposed = false;
         }
 
         #endregion
