@@ -60,7 +60,7 @@ namespace Torrimex.Navsuite.PPI
 		/// </summary>
 		private int _PeakBufferLength = Torrimex.Navsuite.PPI.LookUpTable.MetaData.m_max_radius + 1;
 
-        private FullSweepEventHandler d;
+        private FullSweepEventHandler _FullSweepEvent;
 		private bool _Disposed = false;
 
         private IScanConverter _ScanConverter = null;
@@ -115,9 +115,9 @@ namespace Torrimex.Navsuite.PPI
         public event FullSweepEventHandler FullSweepEvent 
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add { d += value; }
+			add { _FullSweepEvent += value; }
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove { d -= value; }
+			remove { _FullSweepEvent -= value; }
 		}
 		#endregion // Events
 
@@ -609,9 +609,9 @@ namespace Torrimex.Navsuite.PPI
 			if (azimuth < _PrevAzimuth && ((azimuth - _PrevAzimuth) & 0x0FFF) <= 2048)
 			{
 				_Settings.DecayCounter++;
-				if (d != null)
+				if (_FullSweepEvent != null)
 				{
-					d();
+					_FullSweepEvent();
 				}
 			}
 			_Settings.Azimuth = azimuth;
