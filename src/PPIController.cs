@@ -442,47 +442,47 @@ namespace Torrimex.Navsuite.PPI
 
 		#region Public and Internal methods
 
-		private void Resize(int size1)
+		private void Resize(int newSize)
 		{
 			lock(_SyncRoot)
 			{
-				int size0 = _Settings.ImageSize;
+				int oldSize = _Settings.ImageSize;
 
 				// Sizes of InitialBitmapSize or below, and an unchanged size, keep the buffer as
 				// it is.
-				if (size1 > InitialBitmapSize & size0 != size1)
+				if (newSize > InitialBitmapSize & oldSize != newSize)
 				{
-					Bitmap bmp0 = new Bitmap(size1, size1);
-					Graphics g = Graphics.FromImage(bmp0);
+					Bitmap newBmp = new Bitmap(newSize, newSize);
+					Graphics g = Graphics.FromImage(newBmp);
 					GCHandle handle;
-					Bitmap bmp1 = ToBitmap(size0, _ImageBuffer, out handle);
+					Bitmap oldBmp = ToBitmap(oldSize, _ImageBuffer, out handle);
 					// A positive margin crops the centre of a shrinking image; a negative margin
 					// centres the old image inside a larger one, for example 800 to 1000 places it
 					// at (100,100).
-					int margin = (size0 - size1) / 2;
+					int margin = (oldSize - newSize) / 2;
 					if (margin > 0)
 					{
-						Rectangle destRect = new Rectangle(0, 0, size1, size1);
-						g.DrawImage(bmp1, destRect, margin, margin, size1, size1, GraphicsUnit.Pixel);
+						Rectangle destRect = new Rectangle(0, 0, newSize, newSize);
+						g.DrawImage(oldBmp, destRect, margin, margin, newSize, newSize, GraphicsUnit.Pixel);
 					}
 					else
 					{
 						margin = -margin;
-						Rectangle destRect = new Rectangle(margin, margin, size0, size0);
-						g.DrawImage(bmp1, destRect, 0, 0, size0, size0, GraphicsUnit.Pixel);
+						Rectangle destRect = new Rectangle(margin, margin, oldSize, oldSize);
+						g.DrawImage(oldBmp, destRect, 0, 0, oldSize, oldSize, GraphicsUnit.Pixel);
 					}
 					g.Dispose();
-					bmp1.Dispose();
+					oldBmp.Dispose();
 					handle.Free();
 					_ImageBuffer = null;
 					GC.Collect();
-					_ImageBuffer = ToScanlines(bmp0);
-					bmp0.Dispose();
+					_ImageBuffer = ToScanlines(newBmp);
+					newBmp.Dispose();
 
 				}
 				// Zero or negative sizes fall back to InitialBitmapSize; the cast to short limits
 				// sizes to 32767.
-				_Settings.ImageSize = (short)((size1 > 0) ? size1 : InitialBitmapSize);
+				_Settings.ImageSize = (short)((newSize > 0) ? newSize : InitialBitmapSize);
 			}
 		}
 
@@ -726,12 +726,12 @@ namespace Torrimex.Navsuite.PPI
 				SetSize(windowSize, resolution);
 				// Peaks are cleared because their positions no longer match the scaled image.
 				_PeakBufferController.Clear();
-				Point apptl = TopLeft;
+				Point apparentTopLeft = TopLeft;
 				float s = (float)factor;
 				Matrix m = new Matrix();
 
 				// Set origin of transform to zoom center
-				m.Translate(apptl.X - zoomCenterX, apptl.Y - zoomCenterY, MatrixOrder.Append);
+				m.Translate(apparentTopLeft.X - zoomCenterX, apparentTopLeft.Y - zoomCenterY, MatrixOrder.Append);
 
 				// Zoom
 				m.Scale(s, s, MatrixOrder.Append);
@@ -740,7 +740,7 @@ namespace Torrimex.Navsuite.PPI
 				Point canvasCenter = _Canvas.GetCanvasCenter();
 				// The image is scaled about the zoom centre, then moved so that point lands on the
 				// canvas centre.
-				m.Translate(canvasCenter.X - apptl.X, canvasCenter.Y - apptl.Y, MatrixOrder.Append);
+				m.Translate(canvasCenter.X - apparentTopLeft.X, canvasCenter.Y - apparentTopLeft.Y, MatrixOrder.Append);
 				TransformImageBuffer(m);
 				m.Dispose();
 	
@@ -817,12 +817,12 @@ namespace Torrimex.Navsuite.PPI
 			}
 		}
 
-		private void SetAlpha(byte alpha, bool updageImageNow)
+		private void SetAlpha(byte alpha, bool updateImageNow)
 		{
 			lock (_SyncRoot)
 			{
 				_Settings.Alpha = alpha;
-				if (updageImageNow)
+				if (updateImageNow)
 				{
 					AlphaHandlerCommon.SetAlpha(_ImageBuffer, alpha, _Settings.MaxTransparent);
 				}
