@@ -357,18 +357,17 @@ namespace Torrimex.Navsuite.PPI
 
 				lock(_SyncRoot)
 				{
-					Bitmap bmp = value;
 					// The buffer is indexed as size*size, so a non-square bitmap cannot be stored.
-					if (bmp.Width != bmp.Height)
+					if (value.Width != value.Height)
 					{
 						throw new Exception("Bitmap must be square (w=h)");
 					}
 					// The size is set first; Resize then redraws the old buffer, and that buffer
 					// is replaced right after.
-					ImageSize = bmp.Width;
+					ImageSize = value.Width;
 					_ImageBuffer = null;
 					GC.Collect();
-					_ImageBuffer = ToScanlines(bmp);
+					_ImageBuffer = ToScanlines(value);
 				}
 			}
 		}
@@ -407,8 +406,7 @@ namespace Torrimex.Navsuite.PPI
 					int x = (_WindowPixels.Width - size) >> 1;
 					int y = (_WindowPixels.Height - size) >> 1;
 
-					Point t = new Point(x, y);
-					return t;
+					return new Point(x, y);
 				}
 			}
 		}
@@ -517,8 +515,7 @@ namespace Torrimex.Navsuite.PPI
 		{
 			double xd = x0 - x1;
 			double yd = y0 - y1;
-			double d = Math.Sqrt(xd * xd + yd * yd);
-			return Convert.ToInt32(d);
+			return Convert.ToInt32(Math.Sqrt(xd * xd + yd * yd));
 		}
 
 

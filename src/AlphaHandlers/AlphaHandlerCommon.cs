@@ -38,7 +38,7 @@ namespace Torrimex.Navsuite.PPI.AlphaHandlers
                         // on the line above.
                         if (*alphaPointer > maxTransparent)
                         {
-                            *alphaPointer |= (byte)alpha;
+                            *alphaPointer |= alpha;
                         }
                         alphaPointer += 4;
                         i += 4;
