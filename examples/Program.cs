@@ -68,7 +68,7 @@ namespace Torrimex.Navsuite.PPI.Example
                 packet.Add(new Spoke(azimuth, -1, 190000, samples));
                 if (packet.Count == SpokesPerPacket)
                 {
-                    ((ISpokeProcessor)ppi).ProcessSpokes(packet.ToArray());
+                    ppi.ProcessSpokes(packet.ToArray());
                     packet.Clear();
                 }
             }
